@@ -115,8 +115,11 @@ namespace ElectronUpdate
                             thMain.IsBackground = true;
                             thMain.Start();
                         }
-                        // The running app is killed so its files can be overwritten. This runs
-                        // right after the download thread starts and does not wait for it.
+                        // The running app is killed so its files can be overwritten, but only when a
+                        // rule above started the download thread: versions that differ only in a
+                        // fourth part or in leading zeros leave the app running. This runs right
+                        // after the download thread starts and does not wait for it.
+                        if (thMain == null) { return; }
                         this.Show();
                         try
                         {
@@ -234,41 +237,47 @@ namespace ElectronUpdate
             try
             {
                 HttpWebRequest Myrq = (HttpWebRequest)System.Net.WebRequest.Create(URL);
-                HttpWebResponse myrp = (HttpWebResponse)Myrq.GetResponse();
-                long totalBytes = myrp.ContentLength;
-                if (processBarTotal != null)
+                // The response and both streams are closed even when a read, write or progress
+                // update throws, so the file is not left locked.
+                using (HttpWebResponse myrp = (HttpWebResponse)Myrq.GetResponse())
                 {
-                   
-                    // Maximum takes an int. A missing length (-1) makes the setter throw, and the
-                    // catch turns that into false.
-                    processBarTotal.Maximum = (int)totalBytes;
-                }
-                Stream st = myrp.GetResponseStream();
-                Stream so = new FileStream(path, FileMode.Create);
-                long totalDownloadedByte = 0;
-                byte[] by = new byte[1024];
-                // The data is read in 1 KB chunks, and the loop ends when Read returns 0.
-                int osize = st.Read(by, 0, (int)by.Length);
-                while (osize > 0)
-                {
-                    totalDownloadedByte = osize + totalDownloadedByte;
-                    Application.DoEvents();
-                    so.Write(by, 0, osize);
+                    long totalBytes = myrp.ContentLength;
                     if (processBarTotal != null)
                     {
-                        processBarTotal.Value = (int)totalDownloadedByte;
+                   
+                        // Maximum takes an int. A missing length (-1) makes the setter throw, and the
+                        // catch turns that into false.
+                        processBarTotal.Maximum = (int)totalBytes;
                     }
-                    osize = st.Read(by, 0, (int)by.Length);
+                    using (Stream st = myrp.GetResponseStream())
+                    using (Stream so = new FileStream(path, FileMode.Create))
+                    {
+                        long totalDownloadedByte = 0;
+                        byte[] by = new byte[1024];
+                        // The data is read in 1 KB chunks, and the loop ends when Read returns 0.
+                        int osize = st.Read(by, 0, (int)by.Length);
+                        while (osize > 0)
+                        {
+                            totalDownloadedByte = osize + totalDownloadedByte;
+                            Application.DoEvents();
+                            so.Write(by, 0, osize);
+                            if (processBarTotal != null)
+                            {
+                                processBarTotal.Value = (int)totalDownloadedByte;
+                            }
+                            osize = st.Read(by, 0, (int)by.Length);
 
-                    // For example, 512000 of 1024000 bytes shows 50%.
-                    percentPrecent = (float)totalDownloadedByte / (float)totalBytes * 100;
+                            // For example, 512000 of 1024000 bytes shows 50%.
+                            percentPrecent = (float)totalDownloadedByte / (float)totalBytes * 100;
 
-                    label1.Text = "正在下载安装包..." + Convert.ToInt32(percentPrecent).ToString() + "%";
+                            label1.Text = "正在下载安装包..." + Convert.ToInt32(percentPrecent).ToString() + "%";
                  
-                    Application.DoEvents();
+                            Application.DoEvents();
+                        }
+                        so.Close();
+                        st.Close();
+                    }
                 }
-                so.Close();
-                st.Close();
             }
             catch (Exception ex)
             {
@@ -421,8 +430,9 @@ namespace ElectronUpdate
 
                     LogHelper.Instance.CustomLog("拷贝文件2", "【旧路径】" + dir + "\n【新路径】" + srcFile);
 
-                    // The trailing backslashes keep the concatenation rule for the next level.
-                    CopyToFiles(dir + "\\", srcFile + "\\"); //递归拷贝子目录
+                    // The trailing backslashes keep the concatenation rule for the next level. A
+                    // failure in a subfolder makes the whole copy fail.
+                    if (!CopyToFiles(dir + "\\", srcFile + "\\")) { return false; } //递归拷贝子目录
                 }
             }
             catch (Exception ex)
