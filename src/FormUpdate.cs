@@ -31,7 +31,7 @@ namespace ElectronUpdate
         /// The small package is unpacked into temp\app\, so its entries must sit under an app
         /// folder. Its contents are copied one level above the base directory.
         /// </summary>
-        string Small_lUrl = "http://update-server.example/Electron/out/daldavik-win32-x64/zipfile_package/app.zip";
+        string Small_Url = "http://update-server.example/Electron/out/daldavik-win32-x64/zipfile_package/app.zip";
         //线程：检查更新
         Thread thMain = null;
         //当前路径
@@ -111,7 +111,7 @@ namespace ElectronUpdate
                         else if (Convert.ToInt32(Array_Local[1]) != Convert.ToInt32(Array_Url[1]) ||
                             Convert.ToInt32(Array_Local[2]) != Convert.ToInt32(Array_Url[2]))
                         { 
-                            thMain = new Thread(new ThreadStart(() => UpdateSpecific(Small_lUrl, 2)));
+                            thMain = new Thread(new ThreadStart(() => UpdateSpecific(Small_Url, 2)));
                             thMain.IsBackground = true;
                             thMain.Start();
                         }
@@ -195,8 +195,8 @@ namespace ElectronUpdate
                         LogHelper.Instance.CustomLog("log", "【pathCopy路径】" + pathCopy);
                     }
                     // A failed copy only leaves the bar at 1. The app is still restarted.
-                    bool CopyFiles = CopyToFiles(tempPath, pathCopy);
-                    if (CopyFiles)
+                    bool isSuccessCopy = CopyToFiles(tempPath, pathCopy);
+                    if (isSuccessCopy)
                     {
                         processBarTotal.Value = 2;
                     }
@@ -231,7 +231,7 @@ namespace ElectronUpdate
         //下载
         public bool downloadFile(string URL, string path)
         {
-            float percentPrecent = 0;
+            float percent = 0;
 
             ProgressBar processBarTotal = this.progressBar1;
             try
@@ -268,9 +268,9 @@ namespace ElectronUpdate
                             osize = st.Read(by, 0, (int)by.Length);
 
                             // For example, 512000 of 1024000 bytes shows 50%.
-                            percentPrecent = (float)totalDownloadedByte / (float)totalBytes * 100;
+                            percent = (float)totalDownloadedByte / (float)totalBytes * 100;
 
-                            label1.Text = "正在下载安装包..." + Convert.ToInt32(percentPrecent).ToString() + "%";
+                            label1.Text = "正在下载安装包..." + Convert.ToInt32(percent).ToString() + "%";
                  
                             Application.DoEvents();
                         }
@@ -295,7 +295,7 @@ namespace ElectronUpdate
         public bool Decompress(String sourceFile, String targetPath)
         {
             DateTime updateStartTime = DateTime.Now;
-            float percentPrecent = 0;
+            float percent = 0;
             try
             {
                 ProgressBar processBarTotal = this.progressBar1;
@@ -370,9 +370,9 @@ namespace ElectronUpdate
                                     processBarTotal.Value = (int)count;
                                 }
                                 //计算解压进度 
-                                percentPrecent = (float)count / (float)processBarTotal.Maximum * 100;
+                                percent = (float)count / (float)processBarTotal.Maximum * 100;
 
-                                label1.Text = "正在解析安装包..." + Convert.ToInt32(percentPrecent).ToString() + "%";
+                                label1.Text = "正在解析安装包..." + Convert.ToInt32(percent).ToString() + "%";
 
                                 Application.DoEvents();
                             }
@@ -403,7 +403,7 @@ namespace ElectronUpdate
                 {
                     System.IO.Directory.CreateDirectory(destDir);
                 }
-                string srcFile;
+                string destSubDir;
                 string destFile;
                 string[] files = System.IO.Directory.GetFiles(srcDir);
                 foreach (string file in files)
@@ -426,13 +426,13 @@ namespace ElectronUpdate
                     //获取文件夹  
                     System.IO.DirectoryInfo oldDir = new System.IO.DirectoryInfo(dir);
                     //使用旧文件夹名字创建新文件夹  
-                    srcFile = destDir + oldDir.Name;
+                    destSubDir = destDir + oldDir.Name;
 
-                    LogHelper.Instance.CustomLog("拷贝文件2", "【旧路径】" + dir + "\n【新路径】" + srcFile);
+                    LogHelper.Instance.CustomLog("拷贝文件2", "【旧路径】" + dir + "\n【新路径】" + destSubDir);
 
                     // The trailing backslashes keep the concatenation rule for the next level. A
                     // failure in a subfolder makes the whole copy fail.
-                    if (!CopyToFiles(dir + "\\", srcFile + "\\")) { return false; } //递归拷贝子目录
+                    if (!CopyToFiles(dir + "\\", destSubDir + "\\")) { return false; } //递归拷贝子目录
                 }
             }
             catch (Exception ex)
