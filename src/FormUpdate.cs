@@ -73,10 +73,8 @@ namespace ElectronUpdate
         /// </summary>
         private void CheckVersion()
         {
-            string urlVersion = this.Version_Url;
-
             ///获取服务器版本号
-            string urlResult = GetVersion(urlVersion);
+            string urlResult = GetVersion(this.Version_Url);
             // GetVersion returns "" on any network, HTTP or JSON failure, so a failed check means
             // no update.
             if (urlResult != "")//表示待更新
@@ -255,7 +253,7 @@ namespace ElectronUpdate
                         long totalDownloadedByte = 0;
                         byte[] by = new byte[1024];
                         // The data is read in 1 KB chunks, and the loop ends when Read returns 0.
-                        int osize = st.Read(by, 0, (int)by.Length);
+                        int osize = st.Read(by, 0, by.Length);
                         while (osize > 0)
                         {
                             totalDownloadedByte = osize + totalDownloadedByte;
@@ -265,10 +263,10 @@ namespace ElectronUpdate
                             {
                                 processBarTotal.Value = (int)totalDownloadedByte;
                             }
-                            osize = st.Read(by, 0, (int)by.Length);
+                            osize = st.Read(by, 0, by.Length);
 
                             // For example, 512000 of 1024000 bytes shows 50%.
-                            percent = (float)totalDownloadedByte / (float)totalBytes * 100;
+                            percent = (float)totalDownloadedByte / totalBytes * 100;
 
                             label1.Text = "正在下载安装包..." + Convert.ToInt32(percent).ToString() + "%";
                  
@@ -294,7 +292,6 @@ namespace ElectronUpdate
         /// <returns></returns>
         public bool Decompress(String sourceFile, String targetPath)
         {
-            DateTime updateStartTime = DateTime.Now;
             float percent = 0;
             try
             {
@@ -308,10 +305,6 @@ namespace ElectronUpdate
                     ZipEntry theEntry;
                     while ((theEntry = s.GetNextEntry()) != null)
                     {
-                        // For a top-level entry GetDirectoryName returns "", so directoryName is
-                        // targetPath itself.
-                        string directoryName = Path.Combine(targetPath, Path.GetDirectoryName(theEntry.Name));
-                        string fileName = Path.Combine(directoryName, Path.GetFileName(theEntry.Name));
                         string fileNameNew = Path.GetFileName(theEntry.Name);
                         // 判断文件路径是否是文件夹   
                         if (fileNameNew == String.Empty)
@@ -333,6 +326,8 @@ namespace ElectronUpdate
                     long count = 0;
                     while ((entry = a.GetNextEntry()) != null)
                     {
+                        // For a top-level entry GetDirectoryName returns "", so directoryName is
+                        // targetPath itself.
                         string directoryName = Path.Combine(targetPath, Path.GetDirectoryName(entry.Name));
                         string fileName = Path.Combine(directoryName, Path.GetFileName(entry.Name));
                         string fileNameNew = Path.GetFileName(entry.Name);
@@ -370,7 +365,7 @@ namespace ElectronUpdate
                                     processBarTotal.Value = (int)count;
                                 }
                                 //计算解压进度 
-                                percent = (float)count / (float)processBarTotal.Maximum * 100;
+                                percent = (float)count / processBarTotal.Maximum * 100;
 
                                 label1.Text = "正在解析安装包..." + Convert.ToInt32(percent).ToString() + "%";
 
@@ -462,7 +457,6 @@ namespace ElectronUpdate
                     // Only 200 and 206 bodies are read.
                     if (myHttpWebResponse.StatusCode == HttpStatusCode.OK || myHttpWebResponse.StatusCode == HttpStatusCode.PartialContent)
                     {
-                        string encoding = myHttpWebResponse.ContentEncoding;
                         Stream myResponseStream = myHttpWebResponse.GetResponseStream();
                         StreamReader myStreamReader = new StreamReader(myResponseStream);
                         retString = myStreamReader.ReadToEnd();
